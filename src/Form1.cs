@@ -377,9 +377,9 @@ namespace DbToPPC
         {
             if (e.Error != null)
             {
-                // lastXm is null until the first cadre row, so an earlier failure also takes this
-                // branch with an empty name.
-                if (lastXm != "")
+                // lastXm is null until the first cadre row and emptied after tb_cadre, so only a
+                // failed cadre row names a person.
+                if (!string.IsNullOrEmpty(lastXm))
                     MessageBox.Show("生成失败!" + e.Error.Message + " 错误对象：" + lastXm);
                 else
                     MessageBox.Show("生成失败!" + e.Error.Message);

@@ -1,0 +1,10 @@
+create table tb_cadre (CadreID int primary key, xm nvarchar(50), classid int, ctype int, zwjb nvarchar(50), gxl nvarchar(50), zjdm nvarchar(10), xldm nvarchar(10), GbDesc ntext);
+create table tb_department (ID int primary key);
+create table tb_cadre_node (CnID int primary key, zwcadreid int, dwid int);
+create table tb_cadre_zw (ZwID int primary key, dwid int);
+create table tb_family (familyid int primary key, dwid int);
+create table tb_kc (id int primary key, dwid int);
+create table tb_photo (cadreid int primary key, photo image);
+create table tb_conf (GID nvarchar(50), itemName nvarchar(50), itemValue nvarchar(50));
+insert into tb_conf (GID, itemName, itemValue) values ('系统', 'passwd', '000000');
+insert into tb_conf (GID, itemName, itemValue) values ('系统', 'delTime', '3');
