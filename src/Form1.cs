@@ -244,6 +244,7 @@ namespace DbToPPC
                     sqlcmd.Parameters.AddWithValue("@zwjb", sqldr["zjmc"].ToString());
                     sqlcmd.ExecuteNonQuery();
                 }
+                sqldr.Close();
                 odbcmd.Dispose();
                 sql = "select * from tb_xl";
                 odbcmd = new OleDbCommand(sql, sconn);
@@ -256,6 +257,7 @@ namespace DbToPPC
                     sqlcmd.Parameters.AddWithValue("@gxl", sqldr["xl"].ToString());
                     sqlcmd.ExecuteNonQuery();
                 }
+                sqldr.Close();
 
 
             }
@@ -377,6 +379,9 @@ namespace DbToPPC
         {
             if (e.Error != null)
             {
+                // The worker closes both connections only when it succeeds.
+                conn.Close();
+                sconn.Close();
                 // lastXm is null until the first cadre row and emptied after tb_cadre, so only a
                 // failed cadre row names a person.
                 if (!string.IsNullOrEmpty(lastXm))

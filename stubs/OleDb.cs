@@ -13,6 +13,8 @@ namespace System.Data.OleDb
     public class OleDbConnection
     {
         internal DbConnection conn;
+        // As with the OLE DB providers, a connection serves one open reader at a time.
+        internal OleDbDataReader openReader;
 
         public OleDbConnection(string connectionString)
         {
@@ -32,6 +34,7 @@ namespace System.Data.OleDb
 
         public void Close()
         {
+            openReader = null;
             conn.Close();
         }
     }
@@ -39,21 +42,26 @@ namespace System.Data.OleDb
     public class OleDbCommand : IDisposable
     {
         DbCommand cmd;
+        OleDbConnection connection;
 
         public OleDbCommand(string cmdText, OleDbConnection connection)
         {
+            this.connection = connection;
             cmd = connection.conn.CreateCommand();
             cmd.CommandText = cmdText;
         }
 
         public OleDbDataReader ExecuteReader()
         {
-            // The rows are read at once, so that the connection is free for the next reader while
-            // this one is still open, as the OLE DB providers allow.
+            if (connection.openReader != null)
+                throw new InvalidOperationException("This connection already has an open reader; close it first.");
+            // The rows are read at once, so that the reader still reads after its command is
+            // disposed, as Form1 does.
             DataTable table = new DataTable();
             using (DbDataReader reader = cmd.ExecuteReader())
                 table.Load(reader);
-            return new OleDbDataReader(table.CreateDataReader());
+            connection.openReader = new OleDbDataReader(table.CreateDataReader(), connection);
+            return connection.openReader;
         }
 
         public void Dispose()
@@ -65,10 +73,12 @@ namespace System.Data.OleDb
     public class OleDbDataReader
     {
         DataTableReader reader;
+        OleDbConnection connection;
 
-        internal OleDbDataReader(DataTableReader reader)
+        internal OleDbDataReader(DataTableReader reader, OleDbConnection connection)
         {
             this.reader = reader;
+            this.connection = connection;
         }
 
         public object this[string name]
@@ -88,6 +98,8 @@ namespace System.Data.OleDb
 
         public void Close()
         {
+            if (connection.openReader == this)
+                connection.openReader = null;
             reader.Close();
         }
     }
