@@ -33,7 +33,7 @@ namespace DbToPPC
             StringBuilder temp = new StringBuilder(255);
             // A missing key yields an empty string. Values longer than 254 characters are cut off,
             // since the buffer size counts the terminator.
-            int i = GetPrivateProfileString(Section, Key, "", temp, 255, Application.StartupPath + "\\PDA.ini");
+            GetPrivateProfileString(Section, Key, "", temp, 255, Application.StartupPath + "\\PDA.ini");
             return temp.ToString();
         }
         //process function
@@ -130,7 +130,7 @@ namespace DbToPPC
                 i++;
                 // Percent of the unfiltered source count, e.g. row 50 of 200 gives 25. With a
                 // filter fewer rows are read, so the bar can stop short of 100.
-                int pos = (int)((float)i / (float)ncount * 100);
+                int pos = (int)((float)i / ncount * 100);
                 ds.Tables[0].Rows.Add(dataRow);
                 dataRow["cadreid"] = sqldr["cadreid"];
                 dataRow["photo"] = sqldr["photo"];
@@ -214,7 +214,7 @@ namespace DbToPPC
                         dataRow[colName] = sqldr[colName];
                 }
                 i++;
-                int pos = (int)((float)i / (float)ncount * 100);
+                int pos = (int)((float)i / ncount * 100);
                 ds.Tables[0].Rows.Add(dataRow);
                 //只更新干部表名称
                 if (stable == "tb_cadre")
