@@ -67,9 +67,9 @@ namespace DbToPPC
                         break;
                     default:
                         sdb = IniReadvalue("PDAOUT", "SDBSERVER");
-                        string sdbName = IniReadvalue("PDAOUT", "SDBUSER");
+                        string sdbUser = IniReadvalue("PDAOUT", "SDBUSER");
                         string sdbPwd = IniReadvalue("PDAOUT", "SDBPWD");
-                        sconn = new OleDbConnection("Provider=SQLOLEDB.1;Password=" + sdbPwd + ";Persist Security Info=True;User ID=" + sdbName + ";Initial Catalog=gtcadre;Data Source=" + sdb);
+                        sconn = new OleDbConnection("Provider=SQLOLEDB.1;Password=" + sdbPwd + ";Persist Security Info=True;User ID=" + sdbUser + ";Initial Catalog=gtcadre;Data Source=" + sdb);
                         break;
                 }
                 sconn.Open();
